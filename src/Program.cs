@@ -15,7 +15,7 @@ namespace ConsoleSerialComms
 
         static string _portName = "COM1";
         static string _logDir = "logs";
-        static string _outPutPath = @"output\OutPut.txt";
+        static string _outPutPath = Path.Combine("output", "OutPut.txt");
         static bool _loggingEnabled = false;
 
         static void Main(string[] args)
@@ -156,7 +156,7 @@ namespace ConsoleSerialComms
                 if (!System.IO.Directory.Exists(_logDir)){System.IO.Directory.CreateDirectory(_logDir);}
                 // One log file per day, named yyyyMMdd and appended to. The path is relative to
                 // the working directory.
-                using (StreamWriter outputFile = System.IO.File.AppendText(_logDir + @"\log_" + System.DateTime.Now.ToString("yyyyMMdd") + ".txt"))
+                using (StreamWriter outputFile = System.IO.File.AppendText(Path.Combine(_logDir, "log_" + System.DateTime.Now.ToString("yyyyMMdd") + ".txt")))
                 {    
                     outputFile.WriteLine(data_);
                     outputFile.Close();
