@@ -72,18 +72,22 @@ namespace ConsoleSerialComms
         
         static void port_DataReceived_1(object sender, SerialDataReceivedEventArgs e)
         {
-             _inputData = ComPort.ReadExisting();
+             // A reply can come in several parts, so each part is added to what came before.
+             _inputData += ComPort.ReadExisting();
             if (_inputData != String.Empty) 
             {              
                 writeLog ("Response recieved: " + _inputData);
 
+                // The reading is taken as the five characters after the first 'i'. If there is
+                // no 'i', IndexOf gives -1 and the value starts at index 0. The rest of the reply
+                // is awaited until five characters follow the 'i', and the reply to DC1, which
+                // carries the reading, until it is longer than five characters.
+                int i = _inputData.IndexOf('i');
+                if ((i >= 0 && _inputData.Length < i + 6) || (_keyChar == (char)17 && _inputData.Length < 6)) { return; }
+
                 if (_inputData.Length > 5)
                 
                 {
-                    // The reading is taken as the five characters after the first 'i'. If there is
-                    // no 'i', IndexOf gives -1 and the value starts at index 0. Substring throws
-                    // if fewer than five characters follow.
-                    int i = _inputData.IndexOf('i');
                     String value = _inputData.Substring(i+1, 5);
 
                     //write output to file
@@ -96,8 +100,8 @@ namespace ConsoleSerialComms
                 
                 }
             }
-             // This is set even for empty or short replies, so waitResponse stops waiting whenever
-             // any data event fires.
+             // The reply is whole: it is cleared for the next command, and waitResponse stops waiting.
+             _inputData = String.Empty;
              _responseReceived = true;
         }
         static void waitResponse()
@@ -108,11 +112,11 @@ namespace ConsoleSerialComms
             do {
                 i++;
                 // Nineteen 100 ms sleeps means roughly 1.9 seconds before giving up. A missing
-                // reply ends the process with exit code 0, the same as success.
+                // reply ends the process with exit code 1.
                 if (i == 20)
                 {
                     writeLog ("No Response Detected");
-                    System.Environment.Exit(0);
+                    System.Environment.Exit(1);
                 }
                 Thread.Sleep(100);
             
@@ -140,9 +144,9 @@ namespace ConsoleSerialComms
             }
             catch (Exception ex)
             {
-                // A port that fails to open ends the process with exit code 0.
+                // A port that fails to open ends the process with exit code 1.
                 writeLog("Error: " + ex.ToString());
-                System.Environment.Exit(0);
+                System.Environment.Exit(1);
             }
         }
 
