@@ -21,7 +21,7 @@ namespace ConsoleSerialComms
         static void Main(string[] args)
         {
             //wire up event handler delegate
-            ComPort.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived_1);
+            ComPort.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
             
             //logging
             writeLog("");
@@ -70,7 +70,7 @@ namespace ConsoleSerialComms
    
         }
         
-        static void port_DataReceived_1(object sender, SerialDataReceivedEventArgs e)
+        static void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
              // A reply can come in several parts, so each part is added to what came before.
              _inputData += ComPort.ReadExisting();
