@@ -136,9 +136,9 @@ namespace ConsoleSerialComms
             ComPort.PortName = portname_;
             ComPort.BaudRate = Convert.ToInt32("2400");
             ComPort.DataBits = Convert.ToInt16("7");
-            ComPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), "1");
-            ComPort.Handshake = (Handshake)Enum.Parse(typeof(Handshake), "XOnXOff");
-            ComPort.Parity = (Parity)Enum.Parse(typeof(Parity), "Even");
+            ComPort.StopBits = StopBits.One;
+            ComPort.Handshake = Handshake.XOnXOff;
+            ComPort.Parity = Parity.Even;
            // Open the port
             ComPort.Open();
             }
