@@ -38,7 +38,7 @@ namespace ConsoleSerialComms
                 { 
                     // Any third argument containing a "y" in any case turns logging on. Logging
                     // lines written before this point are only printed to the console.
-                    if (args[i].ToString().ToLower().Contains("y")){ _loggingEnabled = true; } 
+                    if (args[i].ToLower().Contains("y")){ _loggingEnabled = true; } 
                 }
             }
 
